@@ -108,19 +108,19 @@ namespace VipCliLib
         /// </summary>
         public unsafe void ShowCoreOverlay([MarshalAs(UnmanagedType.U1)] bool show)
         {
-            Module1.VipImage_showCoreOverlay(vipImage, show);
+            Module1.ShowLayer1(vipImage, show);
         }
         public unsafe void ShowCladOverlay([MarshalAs(UnmanagedType.U1)] bool show)
         {
-            Module1.VipImage_showCladOverlay(vipImage, show);
+            Module1.ShowLayer2(vipImage, show);
         }
         public unsafe void ShowDefectOverlay([MarshalAs(UnmanagedType.U1)] bool show)
         {
-           Module1.VipImage_showDefectOverlay(vipImage, show);
+           Module1.ShowLayer3(vipImage, show);
         }
         public unsafe void ShowScratchOverlay([MarshalAs(UnmanagedType.U1)] bool show)
         {
-           Module1.VipImage_showScratchOverlay(vipImage, show);
+           Module1.ShowLayer4(vipImage, show);
         }
         /// <summary>
         /// The overlay zone index is int, while the result getters take uint and the zone limit
@@ -128,39 +128,40 @@ namespace VipCliLib
         /// </summary>
         public unsafe void ShowZoneOverlay(int zone, [MarshalAs(UnmanagedType.U1)] bool show)
         {
-           Module1.VipImage_showZoneOverlay(vipImage, zone, show);
+           Module1.ShowZone(vipImage, zone, show);
         }
         [return:MarshalAs(UnmanagedType.U1)]
         public unsafe bool IsZoneOverlay(int zone)
         {
-             return Module1.VipImage_isZoneOverlay(vipImage, zone);
+             return Module1.IsZoneShown(vipImage, zone);
         }
         [return:MarshalAs(UnmanagedType.U1)]
         public unsafe bool IsCoreOverlay()
         {
-             return Module1.VipImage_isCoreOverlay(vipImage);
+             return Module1.IsLayer1Shown(vipImage);
         }
         [return:MarshalAs(UnmanagedType.U1)]
         public unsafe bool IsCladOverlay()
         {
-             return Module1.VipImage_isCladOverlay(vipImage);
+             return Module1.IsLayer2Shown(vipImage);
         }
         [return:MarshalAs(UnmanagedType.U1)]
         public unsafe bool IsDefectOverlay()
         {
-             return Module1.VipImage_isDefectOverlay(vipImage);
+             return Module1.IsLayer3Shown(vipImage);
         }
         [return:MarshalAs(UnmanagedType.U1)]
         public unsafe bool IsScratchOverlay()
         {
-             return Module1.VipImage_isScratchOverlay(vipImage);
+             return Module1.IsLayer4Shown(vipImage);
         }
         public unsafe void SetImage(ushort nWidth, ushort nHeight, ushort nDepth, String pImage)
         {
             byte* imageBuffer;
-            // This creates an unmanaged ANSI copy of the string, one byte per char under the
-            // system code page. Chars that page cannot represent are replaced.
-            System.IntPtr pUnmanagedBuffer = Marshal.StringToHGlobalAnsi(pImage);
+            // This creates an unmanaged Latin-1 copy of the string, one byte per char, so each
+            // char 0-255 is one pixel byte. Chars above 255 are replaced.
+            System.IntPtr pUnmanagedBuffer = Marshal.AllocHGlobal(pImage.Length + 1);
+            System.Text.Encoding.Latin1.GetBytes(pImage + "\0", new Span<byte>(pUnmanagedBuffer.ToPointer(), pImage.Length + 1));
             imageBuffer = (byte*) pUnmanagedBuffer.ToPointer();
             Module1.VipImage_setImage(vipImage, nWidth, nHeight, nDepth, imageBuffer);
             // The pointer handed to VipImage_setImage is valid only up to this line.
@@ -168,19 +169,19 @@ namespace VipCliLib
         }
         public unsafe uint GetImageWidth()
         {
-             return Module1.VipImage_getImageWidth(vipImage);
+             return Module1.GetWidth(vipImage);
         }
         public unsafe uint GetImageHeight()
         {
-             return Module1.VipImage_getImageHeight(vipImage);
+             return Module1.GetHeight(vipImage);
         }
         public unsafe void SetPixelDensity(double dDensity)
         {
-           Module1.VipImage_setPixelDensity(vipImage, dDensity);
+           Module1.SetDensity(vipImage, dDensity);
         }
         public unsafe double GetPixelDensity()
         {
-             return Module1.VipImage_getPixelDensity(vipImage);
+             return Module1.GetDensity(vipImage);
         }
         public unsafe void RefreshOverlay()
         {
@@ -188,27 +189,27 @@ namespace VipCliLib
         }
         public unsafe void SetVipModuleID(uint nModule)
         {
-           Module1.VipImage_setVipModuleID(vipImage, nModule);
+           Module1.SetModule(vipImage, nModule);
         }
         public unsafe uint GetVipModuleID()
         {
-             return Module1.VipImage_getVipModuleID(vipImage);
+             return Module1.GetModule(vipImage);
         }
         public unsafe void SetVipModuleTipID(uint nTip)
         {
-           Module1.VipImage_setVipModuleTipID(vipImage, nTip);
+           Module1.SetTip(vipImage, nTip);
         }
         public unsafe uint GetVipModuleTipID()
         {
-             return Module1.VipImage_getVipModuleTipID(vipImage);
+             return Module1.GetTip(vipImage);
         }
         public unsafe void SetVipModuleUnitID(uint nUnit)
         {
-           Module1.VipImage_setVipModuleUnitID(vipImage, nUnit);
+           Module1.SetUnit(vipImage, nUnit);
         }
         public unsafe uint GetVipModuleUnitID()
         {
-             return Module1.VipImage_getVipModuleUnitID(vipImage);
+             return Module1.GetUnit(vipImage);
         }
         /// <summary>
         /// Neither name lookup passes vipImage, so the result depends only on the ID and the
@@ -232,7 +233,7 @@ namespace VipCliLib
         }
         public unsafe void SetTimeYMDHMS(uint YY, uint MM, uint DD, uint H, uint M, uint S)
         {
-           Module1.VipImage_setTimeYMDHMS(vipImage, YY, MM, DD, H, M, S);
+           Module1.SetDateTime(vipImage, YY, MM, DD, H, M, S);
         }
         /// <summary>
         /// This overload takes a caller buffer, while the one above takes six separate values.
@@ -259,7 +260,7 @@ namespace VipCliLib
         [return:MarshalAs(UnmanagedType.U1)]
         public unsafe bool IsImage()
         {
-             return Module1.VipImage_isImage(vipImage);
+             return Module1.IsLoaded(vipImage);
         }
         public unsafe int GetDefectCount()
         {
@@ -309,47 +310,47 @@ namespace VipCliLib
         }
         public unsafe void SetCoreDiameterUM(double um)
         {
-           Module1.VipImage_setCoreDiameterUM(vipImage, um);
+           Module1.SetPixelSizeX(vipImage, um);
         }
         public unsafe double GetCoreDiameterUM()
         {
-             return Module1.VipImage_getCoreDiameterUM(vipImage);
+             return Module1.GetPixelSizeX(vipImage);
         }
         public unsafe void SetCladDiameterUM(double um)
         {
-           Module1.VipImage_setCladDiameterUM(vipImage, um);
+           Module1.SetPixelSizeY(vipImage, um);
         }
         public unsafe double GetCladDiameterUM()
         {
-             return Module1.VipImage_getCladDiameterUM(vipImage);
+             return Module1.GetPixelSizeY(vipImage);
         }
         public unsafe void SetCladContaminationSensitivity(double sensitivity)
         {
-           Module1.VipImage_setCladContaminationSensitivity(vipImage, sensitivity);
+           Module1.SetSensitivityA(vipImage, sensitivity);
         }
         public unsafe double GetCladContaminationSensitivity()
         {
-             return Module1.VipImage_getCladContaminationSensitivity(vipImage);
+             return Module1.GetSensitivityA(vipImage);
         }
         public unsafe void SetFerrContaminationSensitivity(double sensitivity)
         {
-           Module1.VipImage_setFerrContaminationSensitivity(vipImage, sensitivity);
+           Module1.SetSensitivityB(vipImage, sensitivity);
         }
         public unsafe double GetFerrContaminationSensitivity()
         {
-             return Module1.VipImage_getFerrContaminationSensitivity(vipImage);
+             return Module1.GetSensitivityB(vipImage);
         }
         public unsafe void SetScratchSensitivity(double sensitivity)
         {
-           Module1.VipImage_setScratchSensitivity(vipImage, sensitivity);
+           Module1.SetSensitivityC(vipImage, sensitivity);
         }
         public unsafe double GetScratchSensitivity()
         {
-             return Module1.VipImage_getScratchSensitivity(vipImage);
+             return Module1.GetSensitivityC(vipImage);
         }
         public unsafe void ClearZones()
         {
-           Module1.VipImage_clearZones(vipImage);
+           Module1.ClearZoneNames(vipImage);
         }
         /// <summary>
         /// AddZone takes no arguments. Diameters and limits are applied afterwards through the
@@ -361,7 +362,7 @@ namespace VipCliLib
         }
         public unsafe int GetZoneCount()
         {
-             return Module1.VipImage_getZoneCount(vipImage);
+             return Module1.GetZoneCount(vipImage);
         }
         /// <summary>
         /// Zone setters take a ushort index, so zone numbers above 65535 cannot be expressed.
