@@ -56,6 +56,17 @@ namespace VipCliLib
         }
         public unsafe  void generateReportEnd()
         {
+           // The settings reach the generator, which keeps its own copies of the texts.
+           fixed (char* customer = PropCustomer, location = PropLocation, op = PropOperator, notes = PropNotes, logoPath = PropLogoPath)
+           {
+               Module1.VipReportGenerator_setCustomer(vipReportGenerator, customer);
+               Module1.VipReportGenerator_setLocation(vipReportGenerator, location);
+               Module1.VipReportGenerator_setOperator(vipReportGenerator, op);
+               Module1.VipReportGenerator_setNotes(vipReportGenerator, notes);
+               Module1.VipReportGenerator_setLogoPath(vipReportGenerator, logoPath);
+           }
+           Module1.VipReportGenerator_setIncludeLogo(vipReportGenerator, PropIncludeLogo is true);
+           Module1.VipReportGenerator_setIncludeCustomLogo(vipReportGenerator, PropIncludeCustomLogo is true);
            Module1.VipReportGenerator_generateReportEnd(vipReportGenerator);
         }
         protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool _Disposing)
