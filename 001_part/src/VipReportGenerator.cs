@@ -111,10 +111,10 @@ internal partial class Module1
             string text = GetReportText(generator, i * 4);
             if (text.Length > 0)
             {
-                content.Append("(" + PdfText(labels[i] + ": ") + ") Tj T*\n");
-                foreach (string line in text.Split('\n'))
+                string[] lines = text.Split('\n');
+                for (int j = 0; j < lines.Length; j++)
                 {
-                    content.Append("(    " + PdfText(line.TrimEnd('\r')) + ") Tj T*\n");
+                    content.Append("(" + PdfText((j == 0 ? labels[i] + ": " : "    ") + lines[j].TrimEnd('\r')) + ") Tj T*\n");
                 }
             }
         }
