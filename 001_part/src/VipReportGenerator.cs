@@ -48,7 +48,12 @@ internal partial class Module1
         *field = 0;
         if (str != null)
         {
-            int length = new ReadOnlySpan<char>(str, int.MaxValue / 2).IndexOf('\0') + 1;
+            int length = 1;
+            while (str[length - 1] != '\0')
+            {
+                length++;
+            }
+
             char* copy = (char*)newArray((uint)(length * 2));
             Buffer.MemoryCopy(str, copy, length * 2, length * 2);
             *field = (int)copy;
@@ -238,7 +243,7 @@ internal partial class Module1
             byte[] samples = new byte[(int)(w * h) * channels];
             fixed (byte* data = samples)
             {
-                byte** rows = stackalloc byte*[(int)h];
+                byte** rows = (byte**)newArray((uint)(h * sizeof(byte*)));
                 for (int y = 0; y < h; y++)
                 {
                     rows[y] = data + y * w * channels;
@@ -246,6 +251,7 @@ internal partial class Module1
 
                 png_read_image(png, rows);
                 png_read_end(png, info);
+                deleteArray(rows);
             }
 
             png_color_struct* palette = null;
