@@ -52,7 +52,9 @@ internal partial class Module1
         *(int*)((nint)analyze + 8) = (int)Math.Round(cx);
         *(int*)((nint)analyze + 12) = (int)Math.Round(cy);
 
-        // Region 0 is the clad disc, region 1 the ferrule around it; each has its mean level.
+        // Region 0 is the clad disc, region 1 the ferrule around it; each has its mean level. A pixel
+        // less than one pixel from the clad circle is the edge between the two regions: it never
+        // starts or joins a defect.
         byte** regions = AllocByteMatrix(w, h);
         double cladRadius = GetPixelSizeY(image) / density / 2;
         double* regionSum = stackalloc double[2];
@@ -88,7 +90,7 @@ internal partial class Module1
             for (int x = 0; x < w; x++)
             {
                 double limit = Math.Max(regionSensitivity[row[x]], scratchSensitivity) * regionMean[row[x]];
-                if (grey[y * w + x] >= limit)
+                if (grey[y * w + x] >= limit || Math.Abs(hypot(x - cx, y - cy) - cladRadius) < 1)
                 {
                     continue;
                 }

@@ -5,16 +5,17 @@ using Xunit;
 public class AnalysisTests
 {
     /// <summary>
-    /// A 300 x 300 fibre at 0.5 um per pixel: a disc of radius 126 px, just over the 125 um clad,
-    /// at level 200 around (150,150) on a ferrule at 120, a 3 x 3 spot at (154..156,149..151) and a 31-pixel diagonal line from
-    /// (135,85) up to (165,55).
+    /// A 300 x 300 fibre at 0.5 um per pixel: a disc of radius 125 px, the 125 um clad exactly, at
+    /// level 200 around (150,150) on a ferrule at 80, darker than half the clad level, a 3 x 3 spot
+    /// at (154..156,149..151) and a 31-pixel diagonal line from (135,85) up to (165,55). These two
+    /// move the centroid off (150,150), so the clad edge runs through ferrule pixels.
     /// </summary>
     internal static VipImageWrapper Fibre(int spot = 20, int line = 30)
     {
         var pixels = new char[300 * 300];
         for (int y = 0; y < 300; y++)
             for (int x = 0; x < 300; x++)
-                pixels[y * 300 + x] = (char)((x - 150) * (x - 150) + (y - 150) * (y - 150) <= 126 * 126 ? 200 : 120);
+                pixels[y * 300 + x] = (char)((x - 150) * (x - 150) + (y - 150) * (y - 150) <= 125 * 125 ? 200 : 80);
         for (int y = 149; y <= 151; y++)
             for (int x = 154; x <= 156; x++)
                 pixels[y * 300 + x] = (char)spot;

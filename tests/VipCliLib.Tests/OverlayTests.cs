@@ -23,7 +23,7 @@ public class OverlayTests
         Assert.Equal(((byte)0, (byte)0, (byte)255), At(image, 150, 25));
         Assert.Equal(((byte)255, (byte)0, (byte)0), At(image, 158, 150));
         Assert.Equal(((byte)255, (byte)255, (byte)0), At(image, 150, 70));
-        Assert.Equal(((byte)120, (byte)120, (byte)120), At(image, 10, 10));
+        Assert.Equal(((byte)80, (byte)80, (byte)80), At(image, 10, 10));
         Assert.Equal(((byte)200, (byte)200, (byte)200), At(image, 150, 100));
         image.ShowCladOverlay(false);
         image.ShowZoneOverlay(1, true);
