@@ -80,6 +80,7 @@ namespace VipCliLib
                    // memory is returned, the reverse of the constructor.
                    Module1.VipReportGenerator_destruct(ptr);
                    Module1.delete((void*) ptr);
+                   vipReportGenerator = null;
                 }
             }
 
