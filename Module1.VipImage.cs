@@ -3,9 +3,9 @@ using System.Reflection;
 
 /// <summary>
 /// The VipImage members that the wrapper calls. Offsets 0-3 hold the image's Analyze (a 4-byte
-/// pointer, see VipAnalysis.cs). Each zone slot at 660 is 256 bytes: the name in the first 128,
-/// then the inner and outer diameters (128, 136), the six limit pairs (144-223) and the zone's
-/// results (224-247).
+/// pointer, see Module1.Analysis.cs). Each zone slot at 660 is 256 bytes: the name in the first
+/// 128, then the inner and outer diameters (128, 136), the six limit pairs (144-223) and the
+/// zone's results (224-247).
 /// </summary>
 internal partial class Module1
 {
