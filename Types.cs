@@ -1,9 +1,9 @@
 using System.Runtime.InteropServices;
 
 // Native types that Module1 works on through raw byte offsets. Each is opaque: only its size is
-// declared, as a decompiler declares a native class.
+// declared.
 
-namespace d
+namespace CrtImplementationDetails
 {
     /// <summary>Start-up progress marker of the module's initialisation statics.</summary>
     [StructLayout(LayoutKind.Sequential, Size = 4)]
