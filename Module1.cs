@@ -526,17 +526,17 @@ internal partial class Module1
     /// Clearing only moves the end pointer back to the start. Storage and capacity at offset 8 are
     /// kept for reuse.
     /// </summary>
-    internal static unsafe void PointVectorClear(std.af* vector)
+    internal static unsafe void PointVectorClear(std.vector_PointD* vector)
     {
         *(int*)((nint)vector + 4) = *(int*)vector;
     }
 
-    internal static unsafe void PointVectorTidy(std.af* vector)
+    internal static unsafe void PointVectorTidy(std.vector_PointD* vector)
     {
         ki(vector);
     }
 
-    internal static unsafe void PointVectorDestroyRange(std.af* vector, Analyze.PointD* _First, Analyze.PointD* _Last)
+    internal static unsafe void PointVectorDestroyRange(std.vector_PointD* vector, Analyze.PointD* _First, Analyze.PointD* _Last)
     {
     }
 
@@ -545,7 +545,7 @@ internal partial class Module1
     /// or _Newsize when that is larger. Example: a capacity of 10 grows to 15, but a request for 20
     /// gives 20. Capacity is (end-of-storage minus first) / 16.
     /// </summary>
-    internal static unsafe uint PointVectorGrowth(std.af* vector, uint _Newsize)
+    internal static unsafe uint PointVectorGrowth(std.vector_PointD* vector, uint _Newsize)
     {
         uint capacity = (uint)(*(int*)((nint)vector + 8) - *(int*)vector >> 4);
         uint grown;
@@ -571,7 +571,7 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe Analyze.PointD* PointUninitializedMove(Analyze.PointD* _First, Analyze.PointD* _Last, Analyze.PointD* _Dest, std.ah* _Al)
+    internal static unsafe Analyze.PointD* PointUninitializedMove(Analyze.PointD* _First, Analyze.PointD* _Last, Analyze.PointD* _Dest, std.allocator_PointD* _Al)
     {
         std._Unused_parameter unused;
         std._General_ptr_iterator_tag tag;
@@ -584,7 +584,7 @@ internal partial class Module1
     /// bits, so each call supplies 15 usable bits. The first writes of 32 and -1 are overwritten by
     /// the final values.
     /// </summary>
-    internal static unsafe std.ak* InitRandomEngine(std.ak* engine, std._Rand_urng_from_func* _Func)
+    internal static unsafe std._Rng_from_urng* InitRandomEngine(std._Rng_from_urng* engine, std._Rand_urng_from_func* _Func)
     {
         *(int*)engine = (int)_Func;
         *(int*)((nint)engine + 4) = 32;
@@ -651,7 +651,7 @@ internal partial class Module1
     /// and redrawn, so the modulo is unbiased. When _Index is 1, no bits are drawn and 0 is
     /// returned.
     /// </summary>
-    internal static unsafe int RandomBelow(std.ak* engine, int _Index)
+    internal static unsafe int RandomBelow(std._Rng_from_urng* engine, int _Index)
     {
         uint value, range;
         do
@@ -768,15 +768,15 @@ internal partial class Module1
         return *(ushort*)((nint)image + 522);
     }
 
-    internal static unsafe void StringDestroy(std.aj* text)
+    internal static unsafe void StringDestroy(std.wstring* text)
     {
     }
 
-    internal static unsafe void StringBufferDestroy(std.ai._Bxty* buffer)
+    internal static unsafe void StringBufferDestroy(std._String_val._Bxty* buffer)
     {
     }
 
-    internal static unsafe uint StringMaxSize(std.ag* allocator)
+    internal static unsafe uint StringMaxSize(std.allocator_wchar_t* allocator)
     {
         return 2147483647U;
     }
@@ -1462,12 +1462,12 @@ internal partial class Module1
         return value;
     }
 
-    internal static unsafe void UIntVectorTidy(std.bp* vector)
+    internal static unsafe void UIntVectorTidy(std.vector_uint* vector)
     {
         od(vector);
     }
 
-    internal static unsafe void UIntVectorDestroyRange(std.bp* vector, uint* _First, uint* _Last)
+    internal static unsafe void UIntVectorDestroyRange(std.vector_uint* vector, uint* _First, uint* _Last)
     {
     }
 
@@ -1475,7 +1475,7 @@ internal partial class Module1
     /// Same 1.5-times growth as the point vector, for 4-byte elements. The overflow limit is
     /// 1073741823 elements.
     /// </summary>
-    internal static unsafe uint UIntVectorGrowth(std.bp* vector, uint _Newsize)
+    internal static unsafe uint UIntVectorGrowth(std.vector_uint* vector, uint _Newsize)
     {
         uint capacity = (uint)(*(int*)((nint)vector + 8) - *(int*)vector >> 2);
         uint grown;
@@ -1499,9 +1499,9 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe void UIntVectorMoveRange(std.bp* vector, uint* _First, uint* _Last, uint* _Dest)
+    internal static unsafe void UIntVectorMoveRange(std.vector_uint* vector, uint* _First, uint* _Last, uint* _Dest)
     {
-        UIntUninitializedMove(_First, _Last, _Dest, (std.bq*)vector);
+        UIntUninitializedMove(_First, _Last, _Dest, (std.allocator_uint*)vector);
     }
 
     /// <summary>
@@ -1509,7 +1509,7 @@ internal partial class Module1
     /// return value points one past the last element written. An empty range copies 0 bytes and
     /// returns _Dest.
     /// </summary>
-    internal static unsafe uint* UIntUninitializedMove(uint* _First, uint* _Last, uint* _Dest, std.bq* _Al)
+    internal static unsafe uint* UIntUninitializedMove(uint* _First, uint* _Last, uint* _Dest, std.allocator_uint* _Al)
     {
         uint byteCount = (uint)(int)((nint)_Last - (nint)_First);
         memmove((void*)_Dest, (void*)_First, byteCount);
@@ -1773,19 +1773,19 @@ internal partial class Module1
         wcsncpy((char*)(zone * 256 + *(int*)((nint)image + 660)), name, 63U);
     }
 
-    internal static unsafe void ShortVectorTidy(std.ca* vector)
+    internal static unsafe void ShortVectorTidy(std.vector_short* vector)
     {
         rx(vector);
     }
 
-    internal static unsafe void ShortVectorDestroyRange(std.ca* vector, short* _First, short* _Last)
+    internal static unsafe void ShortVectorDestroyRange(std.vector_short* vector, short* _First, short* _Last)
     {
     }
 
     /// <summary>
     /// Same 1.5-times growth for 2-byte elements. The limit 2147483647 matches StringMaxSize.
     /// </summary>
-    internal static unsafe uint ShortVectorGrowth(std.ca* vector, uint _Newsize)
+    internal static unsafe uint ShortVectorGrowth(std.vector_short* vector, uint _Newsize)
     {
         uint capacity = (uint)(*(int*)((nint)vector + 8) - *(int*)vector >> 1);
         uint grown;
@@ -1809,15 +1809,15 @@ internal partial class Module1
         return result;
     }
 
-    internal static unsafe void ShortVectorMoveRange(std.ca* vector, short* _First, short* _Last, short* _Dest)
+    internal static unsafe void ShortVectorMoveRange(std.vector_short* vector, short* _First, short* _Last, short* _Dest)
     {
-        ShortUninitializedMove(_First, _Last, _Dest, (std.cb*)vector);
+        ShortUninitializedMove(_First, _Last, _Dest, (std.allocator_short*)vector);
     }
 
     /// <summary>
     /// Raw memmove of 2-byte elements, returning the end of the written range.
     /// </summary>
-    internal static unsafe short* ShortUninitializedMove(short* _First, short* _Last, short* _Dest, std.cb* _Al)
+    internal static unsafe short* ShortUninitializedMove(short* _First, short* _Last, short* _Dest, std.allocator_short* _Al)
     {
         uint byteCount = (uint)(int)((nint)_Last - (nint)_First);
         memmove((void*)_Dest, (void*)_First, byteCount);

@@ -41,44 +41,44 @@ internal static class std
 {
     /// <summary>Vector of PointD: first, last and end of storage as 4-byte pointers.</summary>
     [StructLayout(LayoutKind.Sequential, Size = 12)]
-    internal struct af { }
+    internal struct vector_PointD { }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct ag { }
+    internal struct allocator_wchar_t { }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct ah { }
+    internal struct allocator_PointD { }
 
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct ai
+    internal struct _String_val
     {
         [StructLayout(LayoutKind.Sequential, Size = 16)]
         internal struct _Bxty { }
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 24)]
-    internal struct aj { }
+    internal struct wstring { }
 
     /// <summary>Random engine adapter: function pointer, bit count and mask (InitRandomEngine).</summary>
     [StructLayout(LayoutKind.Sequential, Size = 12)]
-    internal struct ak { }
+    internal struct _Rng_from_urng { }
 
     [StructLayout(LayoutKind.Sequential, Size = 8)]
     internal struct al { }
 
     /// <summary>Vector of uint: first, last and end of storage as 4-byte pointers.</summary>
     [StructLayout(LayoutKind.Sequential, Size = 12)]
-    internal struct bp { }
+    internal struct vector_uint { }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct bq { }
+    internal struct allocator_uint { }
 
     /// <summary>Vector of short: first, last and end of storage as 4-byte pointers.</summary>
     [StructLayout(LayoutKind.Sequential, Size = 12)]
-    internal struct ca { }
+    internal struct vector_short { }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct cb { }
+    internal struct allocator_short { }
 
     [StructLayout(LayoutKind.Sequential, Size = 1)]
     internal struct _Rand_urng_from_func { }
