@@ -49,25 +49,10 @@ internal partial class Module1
         *(vector + 2) = 0;
     }
 
-    internal static unsafe void ki(std.vector_PointD* vector)
-    {
-        VectorTidy((int*)vector);
-    }
-
-    internal static unsafe void od(std.vector_uint* vector)
-    {
-        VectorTidy((int*)vector);
-    }
-
-    internal static unsafe void rx(std.vector_short* vector)
-    {
-        VectorTidy((int*)vector);
-    }
-
     /// <summary>
     /// Points are plain doubles, so moving them is a raw memmove, as UIntUninitializedMove does.
     /// </summary>
-    internal static unsafe Analyze.PointD* ku(Analyze.PointD* _First, Analyze.PointD* _Last, Analyze.PointD* _Dest, std.allocator_PointD* _Al, std._General_ptr_iterator_tag tag, std._Unused_parameter unused)
+    internal static unsafe Analyze.PointD* PointUninitializedMove(Analyze.PointD* _First, Analyze.PointD* _Last, Analyze.PointD* _Dest, std.allocator_PointD* _Al, std._General_ptr_iterator_tag tag, std._Unused_parameter unused)
     {
         uint byteCount = (uint)(int)((nint)_Last - (nint)_First);
         memmove((void*)_Dest, (void*)_First, byteCount);

@@ -533,7 +533,7 @@ internal partial class Module1
 
     internal static unsafe void PointVectorTidy(std.vector_PointD* vector)
     {
-        ki(vector);
+        VectorTidy((int*)vector);
     }
 
     internal static unsafe void PointVectorDestroyRange(std.vector_PointD* vector, Analyze.PointD* _First, Analyze.PointD* _Last)
@@ -575,7 +575,7 @@ internal partial class Module1
     {
         std._Unused_parameter unused;
         std._General_ptr_iterator_tag tag;
-        return ku(_First, _Last, _Dest, _Al, tag, unused);
+        return PointUninitializedMove(_First, _Last, _Dest, _Al, tag, unused);
     }
 
     /// <summary>
@@ -1464,7 +1464,7 @@ internal partial class Module1
 
     internal static unsafe void UIntVectorTidy(std.vector_uint* vector)
     {
-        od(vector);
+        VectorTidy((int*)vector);
     }
 
     internal static unsafe void UIntVectorDestroyRange(std.vector_uint* vector, uint* _First, uint* _Last)
@@ -1775,7 +1775,7 @@ internal partial class Module1
 
     internal static unsafe void ShortVectorTidy(std.vector_short* vector)
     {
-        rx(vector);
+        VectorTidy((int*)vector);
     }
 
     internal static unsafe void ShortVectorDestroyRange(std.vector_short* vector, short* _First, short* _Last)
