@@ -44,17 +44,17 @@ internal partial class Module1
         VipColor color;
         if (IsLayer1Shown(image))
         {
-            color = hg;
+            color = colorA;
             DrawCircle(image, output, w, h, cx, cy, ch, (int)Math.Round(GetPixelSizeX(image) * pixelsPerDiameter), &color);
         }
 
         if (IsLayer2Shown(image))
         {
-            color = hi;
+            color = colorB;
             DrawCircle(image, output, w, h, cx, cy, ch, (int)Math.Round(GetPixelSizeY(image) * pixelsPerDiameter), &color);
         }
 
-        color = hk;
+        color = colorE;
         for (ushort zone = 0; zone < GetZoneCount(image); zone++)
         {
             if (IsZoneShown(image, zone))
@@ -77,7 +77,7 @@ internal partial class Module1
         }
 
         byte* defects = (byte*)*(int*)((nint)analyze + 4);
-        VipColor color = hh;
+        VipColor color = colorC;
         for (int d = 0; d < *(int*)analyze; d++)
         {
             byte* record = defects + d * 56;
@@ -104,7 +104,7 @@ internal partial class Module1
         }
 
         byte* defects = (byte*)*(int*)((nint)analyze + 4);
-        VipColor color = hj;
+        VipColor color = colorD;
         for (int d = 0; d < *(int*)analyze; d++)
         {
             byte* record = defects + d * 56;

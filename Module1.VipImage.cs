@@ -11,11 +11,11 @@ internal partial class Module1
 {
     internal static bool df;
 
-    internal static VipColor hg = MakeColor(0, 255, 0, 255);
-    internal static VipColor hi = MakeColor(0, 0, 255, 230);
-    internal static VipColor hh = MakeColor(255, 0, 0, 205);
-    internal static VipColor hj = MakeColor(255, 255, 0, 180);
-    internal static VipColor hk = MakeColor(0, 255, 255, 155);
+    internal static VipColor colorA = MakeColor(0, 255, 0, 255);
+    internal static VipColor colorB = MakeColor(0, 0, 255, 230);
+    internal static VipColor colorC = MakeColor(255, 0, 0, 205);
+    internal static VipColor colorD = MakeColor(255, 255, 0, 180);
+    internal static VipColor colorE = MakeColor(0, 255, 255, 155);
 
     internal static unsafe byte* gb;
     internal static unsafe byte* gy;

@@ -1075,52 +1075,52 @@ internal partial class Module1
     /// </summary>
     internal static void SetColorA(VipColor color)
     {
-        hg = color;
+        colorA = color;
     }
 
     internal static VipColor GetColorA()
     {
-        return hg;
+        return colorA;
     }
 
     internal static void SetColorB(VipColor color)
     {
-        hi = color;
+        colorB = color;
     }
 
     internal static VipColor GetColorB()
     {
-        return hi;
+        return colorB;
     }
 
     internal static void SetColorC(VipColor color)
     {
-        hh = color;
+        colorC = color;
     }
 
     internal static VipColor GetColorC()
     {
-        return hh;
+        return colorC;
     }
 
     internal static void SetColorD(VipColor color)
     {
-        hj = color;
+        colorD = color;
     }
 
     internal static VipColor GetColorD()
     {
-        return hj;
+        return colorD;
     }
 
     internal static void SetColorE(VipColor color)
     {
-        hk = color;
+        colorE = color;
     }
 
     internal static VipColor GetColorE()
     {
-        return hk;
+        return colorE;
     }
 
     internal static unsafe void SetModule(VipImage* image, uint nModule)
