@@ -19,7 +19,7 @@ internal partial class Module1
     /// circle (layer 2, colour B) and the inner and outer circles of each shown zone (colour E)
     /// around the centre.
     /// </summary>
-    internal static unsafe void st(VipImage* image, byte* output, ushort depth)
+    internal static unsafe void DrawImageAndProfile(VipImage* image, byte* output, ushort depth)
     {
         int w = (int)GetWidth(image), h = (int)GetHeight(image), ch = depth / 8;
         byte* grey = (byte*)*(int*)((nint)image + 60);
@@ -68,7 +68,7 @@ internal partial class Module1
     /// <summary>
     /// Layer 3: a circle in colour C around each particle, 2 pixels outside its larger span.
     /// </summary>
-    internal static unsafe void su(VipImage* image, byte* output, ushort depth)
+    internal static unsafe void DrawDefects(VipImage* image, byte* output, ushort depth)
     {
         Analyze* analyze = (Analyze*)*(int*)image;
         if (*(byte*)((nint)analyze + 20) == 0 || !IsLayer3Shown(image))
@@ -95,7 +95,7 @@ internal partial class Module1
     /// Layer 4: a line in colour D over each scratch's span, from its first pixel in raster order
     /// (on its top row) to the far corner of the bottom row.
     /// </summary>
-    internal static unsafe void sv(VipImage* image, byte* output, ushort depth)
+    internal static unsafe void DrawScratches(VipImage* image, byte* output, ushort depth)
     {
         Analyze* analyze = (Analyze*)*(int*)image;
         if (*(byte*)((nint)analyze + 20) == 0 || !IsLayer4Shown(image))

@@ -293,7 +293,7 @@ internal partial class Module1
     /// Writes width x height samples from pixels (8 bits, 1 channel grey or 3 channels RGB) to the
     /// file as a PNG. Returns 0, or -1 when the file cannot be opened.
     /// </summary>
-    internal static unsafe int pl(VipImage* image, char* wsFilespec, uint pixels, int width, int height, int bitDepth, int channels)
+    internal static unsafe int WritePng(VipImage* image, char* wsFilespec, uint pixels, int width, int height, int bitDepth, int channels)
     {
         byte[] name = Encoding.UTF8.GetBytes(new string(wsFilespec) + "\0");
         byte[] version = Encoding.ASCII.GetBytes(PngVersion + "\0");

@@ -1661,7 +1661,7 @@ internal partial class Module1
             return -1;
         }
 
-        return pl(image, wsFilespec, pixels, *(ushort*)((nint)image + 56), *(ushort*)((nint)image + 58), 8, 1);
+        return WritePng(image, wsFilespec, pixels, *(ushort*)((nint)image + 56), *(ushort*)((nint)image + 58), 8, 1);
     }
 
     /// <summary>
@@ -1969,16 +1969,16 @@ internal partial class Module1
     internal static unsafe void DrawOverlay(VipImage* image)
     {
         byte* overlay = (byte*)*(int*)((nint)image + 64);
-        st(image, overlay, 24);
-        su(image, overlay, 24);
-        sv(image, overlay, 24);
+        DrawImageAndProfile(image, overlay, 24);
+        DrawDefects(image, overlay, 24);
+        DrawScratches(image, overlay, 24);
     }
 
     internal static unsafe void DrawOverlayInto(VipImage* image, byte* pOverlayed, ushort nDepth)
     {
-        st(image, pOverlayed, nDepth);
-        su(image, pOverlayed, nDepth);
-        sv(image, pOverlayed, nDepth);
+        DrawImageAndProfile(image, pOverlayed, nDepth);
+        DrawDefects(image, pOverlayed, nDepth);
+        DrawScratches(image, pOverlayed, nDepth);
     }
 
     /// <summary>
