@@ -56,7 +56,7 @@ internal partial class Module1
         // less than one pixel from the clad circle is the edge between the two regions: it never
         // starts or joins a defect.
         byte** regions = AllocByteMatrix(w, h);
-        double cladRadius = GetPixelSizeY(image) / density / 2;
+        double cladRadius = GetCladDiameter(image) / density / 2;
         double* regionSum = stackalloc double[2];
         double* regionCount = stackalloc double[2];
         for (int y = 0; y < h; y++)
@@ -74,9 +74,9 @@ internal partial class Module1
         double* regionSensitivity = stackalloc double[2];
         regionMean[0] = regionCount[0] > 0 ? regionSum[0] / regionCount[0] : 0;
         regionMean[1] = regionCount[1] > 0 ? regionSum[1] / regionCount[1] : 0;
-        regionSensitivity[0] = GetSensitivityA(image);
-        regionSensitivity[1] = GetSensitivityB(image);
-        double scratchSensitivity = GetSensitivityC(image);
+        regionSensitivity[0] = GetCladContaminationSensitivity(image);
+        regionSensitivity[1] = GetFerrContaminationSensitivity(image);
+        double scratchSensitivity = GetScratchSensitivity(image);
 
         // Candidates are labelled with 8 neighbours: W, NW, N and NE are already labelled.
         int** labels = AllocIntMatrix(w, h);

@@ -45,13 +45,13 @@ internal partial class Module1
         if (IsLayer1Shown(image))
         {
             color = colorA;
-            DrawCircle(image, output, w, h, cx, cy, ch, (int)Math.Round(GetPixelSizeX(image) * pixelsPerDiameter), &color);
+            DrawCircle(image, output, w, h, cx, cy, ch, (int)Math.Round(GetCoreDiameter(image) * pixelsPerDiameter), &color);
         }
 
         if (IsLayer2Shown(image))
         {
             color = colorB;
-            DrawCircle(image, output, w, h, cx, cy, ch, (int)Math.Round(GetPixelSizeY(image) * pixelsPerDiameter), &color);
+            DrawCircle(image, output, w, h, cx, cy, ch, (int)Math.Round(GetCladDiameter(image) * pixelsPerDiameter), &color);
         }
 
         color = colorE;

@@ -73,7 +73,7 @@ internal partial class Module1
     internal static unsafe void VipImage_destruct(VipImage* image)
     {
         DropImage(image);
-        ClearZoneNames(image);
+        ClearZones(image);
         Analyze* analyze = (Analyze*)*(int*)image;
         DestroyAnalyze(analyze);
         delete(analyze);
@@ -102,7 +102,7 @@ internal partial class Module1
     internal static unsafe void VipImage_initAll(VipImage* image)
     {
         DropImage(image);
-        ClearZoneNames(image);
+        ClearZones(image);
         new Span<byte>((byte*)image + 4, 668).Clear();
         SetDensity(image, 1.0);
         ResetRenderMode(image);
@@ -195,12 +195,12 @@ internal partial class Module1
     /// </summary>
     internal static unsafe void VipImage_initProfile(VipImage* image)
     {
-        ClearZoneNames(image);
-        SetPixelSizeX(image, 9.0);
-        SetPixelSizeY(image, 125.0);
-        SetSensitivityA(image, 0.5);
-        SetSensitivityB(image, 0.5);
-        SetSensitivityC(image, 0.5);
+        ClearZones(image);
+        SetCoreDiameter(image, 9.0);
+        SetCladDiameter(image, 125.0);
+        SetCladContaminationSensitivity(image, 0.5);
+        SetFerrContaminationSensitivity(image, 0.5);
+        SetScratchSensitivity(image, 0.5);
     }
 
     /// <summary>

@@ -1694,52 +1694,52 @@ internal partial class Module1
         return name;
     }
 
-    internal static unsafe void SetPixelSizeX(VipImage* image, double um)
+    internal static unsafe void SetCoreDiameter(VipImage* image, double um)
     {
         *(double*)((nint)image + 616) = um;
     }
 
-    internal static unsafe double GetPixelSizeX(VipImage* image)
+    internal static unsafe double GetCoreDiameter(VipImage* image)
     {
         return *(double*)((nint)image + 616);
     }
 
-    internal static unsafe void SetPixelSizeY(VipImage* image, double um)
+    internal static unsafe void SetCladDiameter(VipImage* image, double um)
     {
         *(double*)((nint)image + 624) = um;
     }
 
-    internal static unsafe double GetPixelSizeY(VipImage* image)
+    internal static unsafe double GetCladDiameter(VipImage* image)
     {
         return *(double*)((nint)image + 624);
     }
 
-    internal static unsafe void SetSensitivityA(VipImage* image, double sensitivity)
+    internal static unsafe void SetCladContaminationSensitivity(VipImage* image, double sensitivity)
     {
         *(double*)((nint)image + 632) = sensitivity;
     }
 
-    internal static unsafe double GetSensitivityA(VipImage* image)
+    internal static unsafe double GetCladContaminationSensitivity(VipImage* image)
     {
         return *(double*)((nint)image + 632);
     }
 
-    internal static unsafe void SetSensitivityB(VipImage* image, double sensitivity)
+    internal static unsafe void SetFerrContaminationSensitivity(VipImage* image, double sensitivity)
     {
         *(double*)((nint)image + 640) = sensitivity;
     }
 
-    internal static unsafe double GetSensitivityB(VipImage* image)
+    internal static unsafe double GetFerrContaminationSensitivity(VipImage* image)
     {
         return *(double*)((nint)image + 640);
     }
 
-    internal static unsafe void SetSensitivityC(VipImage* image, double sensitivity)
+    internal static unsafe void SetScratchSensitivity(VipImage* image, double sensitivity)
     {
         *(double*)((nint)image + 648) = sensitivity;
     }
 
-    internal static unsafe double GetSensitivityC(VipImage* image)
+    internal static unsafe double GetScratchSensitivity(VipImage* image)
     {
         return *(double*)((nint)image + 648);
     }
@@ -1747,7 +1747,7 @@ internal partial class Module1
     /// <summary>
     /// The count is reset along with the array, so the two stay consistent.
     /// </summary>
-    internal static unsafe void ClearZoneNames(VipImage* image)
+    internal static unsafe void ClearZones(VipImage* image)
     {
         uint names = (uint)(*(int*)((nint)image + 660));
         if (names != 0U)

@@ -310,47 +310,47 @@ namespace VipCliLib
         }
         public unsafe void SetCoreDiameterUM(double um)
         {
-           Module1.SetPixelSizeX(vipImage, um);
+           Module1.SetCoreDiameter(vipImage, um);
         }
         public unsafe double GetCoreDiameterUM()
         {
-             return Module1.GetPixelSizeX(vipImage);
+             return Module1.GetCoreDiameter(vipImage);
         }
         public unsafe void SetCladDiameterUM(double um)
         {
-           Module1.SetPixelSizeY(vipImage, um);
+           Module1.SetCladDiameter(vipImage, um);
         }
         public unsafe double GetCladDiameterUM()
         {
-             return Module1.GetPixelSizeY(vipImage);
+             return Module1.GetCladDiameter(vipImage);
         }
         public unsafe void SetCladContaminationSensitivity(double sensitivity)
         {
-           Module1.SetSensitivityA(vipImage, sensitivity);
+           Module1.SetCladContaminationSensitivity(vipImage, sensitivity);
         }
         public unsafe double GetCladContaminationSensitivity()
         {
-             return Module1.GetSensitivityA(vipImage);
+             return Module1.GetCladContaminationSensitivity(vipImage);
         }
         public unsafe void SetFerrContaminationSensitivity(double sensitivity)
         {
-           Module1.SetSensitivityB(vipImage, sensitivity);
+           Module1.SetFerrContaminationSensitivity(vipImage, sensitivity);
         }
         public unsafe double GetFerrContaminationSensitivity()
         {
-             return Module1.GetSensitivityB(vipImage);
+             return Module1.GetFerrContaminationSensitivity(vipImage);
         }
         public unsafe void SetScratchSensitivity(double sensitivity)
         {
-           Module1.SetSensitivityC(vipImage, sensitivity);
+           Module1.SetScratchSensitivity(vipImage, sensitivity);
         }
         public unsafe double GetScratchSensitivity()
         {
-             return Module1.GetSensitivityC(vipImage);
+             return Module1.GetScratchSensitivity(vipImage);
         }
         public unsafe void ClearZones()
         {
-           Module1.ClearZoneNames(vipImage);
+           Module1.ClearZones(vipImage);
         }
         /// <summary>
         /// AddZone takes no arguments. Diameters and limits are applied afterwards through the
