@@ -1,4 +1,5 @@
 using System;
+using VipCliLib;
 
 /// <summary>
 /// The analysis of a VipImage. Its Analyze (pointer at image offset 0) holds the defect count at
@@ -119,10 +120,10 @@ internal partial class Module1
 
         // Label 0 is the background, so final labels 1..found are the defects.
         int found = FlattenLabels(analyze, parents, next) - 1;
-        Analyze.Defect* defects = (Analyze.Defect*)calloc((uint)found, 56u);
+        Analyze.Defect* defects = (Analyze.Defect*)calloc((uint)found, (uint)sizeof(Analyze.Defect));
         for (int d = 0; d < found; d++)
         {
-            byte* record = (byte*)defects + d * 56;
+            byte* record = (byte*)defects + d * sizeof(Analyze.Defect);
             *(float*)record = float.MaxValue;
             *(int*)(record + 8) = int.MaxValue;
             *(int*)(record + 12) = -1;
@@ -141,7 +142,7 @@ internal partial class Module1
                     continue;
                 }
 
-                byte* record = (byte*)defects + (parents[labelRow[x]] - 1) * 56;
+                byte* record = (byte*)defects + (parents[labelRow[x]] - 1) * sizeof(Analyze.Defect);
                 float level = (float)(grey[y * w + x] / regionMean[row[x]]);
                 if (level < *(float*)record)
                 {
@@ -171,11 +172,11 @@ internal partial class Module1
         int kept = 0;
         for (int d = 0; d < found; d++)
         {
-            byte* record = (byte*)defects + d * 56;
+            byte* record = (byte*)defects + d * sizeof(Analyze.Defect);
             double sensitivity = *(int*)(record + 28) != 0 ? scratchSensitivity : regionSensitivity[*(int*)(record + 4)];
             if (*(float*)record < sensitivity)
             {
-                Buffer.MemoryCopy(record, (byte*)defects + kept * 56, 56, 56);
+                Buffer.MemoryCopy(record, (byte*)defects + kept * sizeof(Analyze.Defect), sizeof(Analyze.Defect), sizeof(Analyze.Defect));
                 kept++;
             }
         }
@@ -208,7 +209,7 @@ internal partial class Module1
             double area = 0;
             for (int d = 0; d < *(int*)analyze; d++)
             {
-                byte* record = defects + d * 56;
+                byte* record = defects + d * sizeof(Analyze.Defect);
                 int count = *(int*)(record + 24);
                 double diameter = 2 * density * hypot(*(double*)(record + 32) / count - cx, *(double*)(record + 40) / count - cy);
                 if (diameter < *(double*)(slot + 128) || diameter >= *(double*)(slot + 136))
@@ -228,7 +229,7 @@ internal partial class Module1
                     scratches++;
                     if (*(int*)(slot + 184) != 0 && width > *(double*)(slot + 192))
                     {
-                        flags |= 2u;
+                        flags |= VipImageWrapper._VIP_FAIL_SCRATCH;
                     }
                 }
                 else
@@ -242,19 +243,19 @@ internal partial class Module1
                     area += defectArea;
                     if (*(int*)(slot + 144) != 0 && defectArea > *(double*)(slot + 152))
                     {
-                        flags |= 1u;
+                        flags |= VipImageWrapper._VIP_FAIL_DEFECT;
                     }
                 }
             }
 
             if (*(int*)(slot + 176) != 0 && particles > *(int*)(slot + 180))
             {
-                flags |= 1u;
+                flags |= VipImageWrapper._VIP_FAIL_DEFECT;
             }
 
             if (*(int*)(slot + 216) != 0 && scratches > *(int*)(slot + 220))
             {
-                flags |= 2u;
+                flags |= VipImageWrapper._VIP_FAIL_SCRATCH;
             }
 
             *(uint*)(slot + 224) = flags;
@@ -297,7 +298,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe double VipImage_getDefect(VipImage* image, int Number)
     {
-        byte* record = (byte*)*(int*)(*(int*)image + 4) + Number * 56;
+        byte* record = (byte*)*(int*)(*(int*)image + 4) + Number * sizeof(Analyze.Defect);
         return *(int*)(record + 24) * GetDensity(image) * GetDensity(image);
     }
 

@@ -80,7 +80,7 @@ internal partial class Module1
         VipColor color = colorC;
         for (int d = 0; d < *(int*)analyze; d++)
         {
-            byte* record = defects + d * 56;
+            byte* record = defects + d * sizeof(Analyze.Defect);
             int count = *(int*)(record + 24);
             if (*(int*)(record + 28) == 0)
             {
@@ -107,7 +107,7 @@ internal partial class Module1
         VipColor color = colorD;
         for (int d = 0; d < *(int*)analyze; d++)
         {
-            byte* record = defects + d * 56;
+            byte* record = defects + d * sizeof(Analyze.Defect);
             if (*(int*)(record + 28) != 0)
             {
                 int left = *(int*)(record + 16), right = *(int*)(record + 20), top = *(int*)(record + 48);

@@ -26,7 +26,7 @@ internal partial class Module1
 
     internal static unsafe VipReportGenerator* VipReportGenerator_construct(VipReportGenerator* generator)
     {
-        new Span<byte>(generator, 172).Clear();
+        new Span<byte>(generator, sizeof(VipReportGenerator)).Clear();
         return generator;
     }
 

@@ -64,8 +64,8 @@ internal partial class Module1
     /// </summary>
     internal static unsafe VipImage* VipImage_construct(VipImage* image)
     {
-        new Span<byte>(image, 672).Clear();
-        *(int*)image = (int)InitAnalyze((Analyze*)@new(32));
+        new Span<byte>(image, sizeof(VipImage)).Clear();
+        *(int*)image = (int)InitAnalyze((Analyze*)@new((uint)sizeof(Analyze)));
         VipImage_initAll(image);
         return image;
     }
@@ -103,7 +103,7 @@ internal partial class Module1
     {
         DropImage(image);
         ClearZones(image);
-        new Span<byte>((byte*)image + 4, 668).Clear();
+        new Span<byte>((byte*)image + 4, sizeof(VipImage) - 4).Clear();
         SetDensity(image, 1.0);
         ResetRenderMode(image);
         VipImage_initProfile(image);

@@ -23,7 +23,7 @@ namespace VipCliLib
         {
             // Memory is allocated first and the object is constructed inside it. If construction
             // throws, there is still a block to free.
-            VipReportGenerator* memory = (VipReportGenerator*) Module1.@new(172u);
+            VipReportGenerator* memory = (VipReportGenerator*) Module1.@new((uint)sizeof(VipReportGenerator));
             bool constructed = false;
             VipReportGenerator* generator;
             try

@@ -73,7 +73,7 @@ namespace VipCliLib
         {
             // Same allocate-then-construct pattern as the report generator. A null allocation
             // leaves vipImage null.
-            VipImage* memory = (VipImage*) Module1.@new(0x2a0);
+            VipImage* memory = (VipImage*) Module1.@new((uint)sizeof(VipImage));
             bool constructed = false;
             VipImage* image;
             try
