@@ -741,7 +741,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Reflects the flag that ReleaseBuffers clears. The flag is not set in the code shown.
+    /// Reflects the flag that VipImage_setImage sets and ReleaseBuffers clears.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsLoaded(VipImage* image)
@@ -907,18 +907,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool HasOverlayBuffer(VipImage* image)
     {
-        int value;
-        if (*(int*)((nint)image + 64) == 0)
-        {
-            value = 0;
-        }
-        else
-        {
-            value = 1;
-        }
-
-        bool result = value != 0;
-        return result;
+        return *(int*)((nint)image + 64) != 0;
     }
 
     internal static unsafe uint GetWidth(VipImage* image)
@@ -1016,18 +1005,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsZoneShown(VipImage* image, int zone)
     {
-        byte value;
-        if ((*(int*)((nint)image + 664) & 1 << zone) == 0)
-        {
-            value = 0;
-        }
-        else
-        {
-            value = 1;
-        }
-
-        byte result = value;
-        return result != 0;
+        return (*(int*)((nint)image + 664) & 1 << zone) != 0;
     }
 
     /// <summary>
@@ -1036,8 +1014,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsLayer1Shown(VipImage* image)
     {
-        byte result = (byte)(*(int*)((nint)image + 664) >>> 16 & 1);
-        return result != 0;
+        return (*(int*)((nint)image + 664) >>> 16 & 1) != 0;
     }
 
     /// <summary>
@@ -1046,8 +1023,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsLayer2Shown(VipImage* image)
     {
-        byte result = (byte)(*(int*)((nint)image + 664) >>> 17 & 1);
-        return result != 0;
+        return (*(int*)((nint)image + 664) >>> 17 & 1) != 0;
     }
 
     /// <summary>
@@ -1056,8 +1032,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsLayer3Shown(VipImage* image)
     {
-        byte result = (byte)(*(int*)((nint)image + 664) >>> 18 & 1);
-        return result != 0;
+        return (*(int*)((nint)image + 664) >>> 18 & 1) != 0;
     }
 
     /// <summary>
@@ -1066,8 +1041,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool IsLayer4Shown(VipImage* image)
     {
-        byte result = (byte)(*(int*)((nint)image + 664) >>> 19 & 1);
-        return result != 0;
+        return (*(int*)((nint)image + 664) >>> 19 & 1) != 0;
     }
 
     /// <summary>
