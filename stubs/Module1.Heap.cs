@@ -77,32 +77,32 @@ internal partial class Module1
     /// <summary>
     /// Like the C++ operators, new and new[] throw instead of returning null.
     /// </summary>
-    internal static unsafe void* @new(uint p0)
+    internal static unsafe void* @new(uint size)
     {
-        void* block = HeapAllocate(p0);
+        void* block = HeapAllocate(size);
         if (block == null)
             throw new OutOfMemoryException();
         return block;
     }
 
-    internal static unsafe void* newArray(uint p0)
+    internal static unsafe void* newArray(uint size)
     {
-        return @new(p0);
+        return @new(size);
     }
 
-    internal static unsafe void delete(void* p0)
+    internal static unsafe void delete(void* block)
     {
-        HeapRelease(p0);
+        HeapRelease(block);
     }
 
-    internal static unsafe void deleteArray(void* p0)
+    internal static unsafe void deleteArray(void* block)
     {
-        HeapRelease(p0);
+        HeapRelease(block);
     }
 
-    internal static unsafe void* calloc(uint p0, uint p1)
+    internal static unsafe void* calloc(uint count, uint size)
     {
-        ulong total = (ulong)p0 * p1;
+        ulong total = (ulong)count * size;
         if (total > uint.MaxValue)
             return null;
         void* block = HeapAllocate((uint)total);
@@ -111,8 +111,8 @@ internal partial class Module1
         return block;
     }
 
-    internal static unsafe void free(void* p0)
+    internal static unsafe void free(void* block)
     {
-        HeapRelease(p0);
+        HeapRelease(block);
     }
 }
