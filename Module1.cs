@@ -1616,8 +1616,7 @@ internal partial class Module1
             *(short*)wsStg = (short)(*gb * 256 + *(ushort*)wsStg);
             gb = (byte*)((nint)gb + 1);
             ga = (byte)(ga - 2U);
-            ushort current = *(ushort*)wsStg;
-            value = current;
+            value = *(ushort*)wsStg;
             wsStg = (char*)((nint)wsStg + 2);
         }
         while (value != 0);
@@ -1903,8 +1902,7 @@ internal partial class Module1
             *(short*)wsStg = (short)(*gy * 256 + *(ushort*)wsStg);
             gy = (byte*)((nint)gy + 1);
             gx = (byte)(gx - 2U);
-            ushort current = *(ushort*)wsStg;
-            value = current;
+            value = *(ushort*)wsStg;
             wsStg = (char*)((nint)wsStg + 2);
         }
         while (value != 0);
