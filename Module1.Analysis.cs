@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using VipCliLib;
 
 /// <summary>
@@ -282,7 +283,7 @@ internal partial class Module1
         }
     }
 
-    [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+    [return: MarshalAs(UnmanagedType.U1)]
     internal static unsafe bool VipImage_isAnalyzed(VipImage* image)
     {
         return *(byte*)(*(int*)image + 20) != 0;
